@@ -1,0 +1,10 @@
+using System.Windows;
+
+namespace WpfParseSql {
+    /// <summary>
+    /// App
+    /// </summary>
+    public partial class App : System.Windows.Application {
+    }
+    
+}
