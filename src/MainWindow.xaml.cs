@@ -124,9 +124,9 @@ namespace WpfParseSql {
             }
 
             /// <summary>
-            /// Only two-part (alias.column) and three-part (schema.table.column) names are mapped;
-            /// a one-part column name or a four-part name leaves the row's table fields empty. An
-            /// index at or beyond the row count is ignored.
+            /// One-part (column), two-part (alias.column) and three-part (schema.table.column) names
+            /// are mapped; a one-part column name gives only the column name, and a four-part name
+            /// leaves the row's fields empty. An index at or beyond the row count is ignored.
             /// </summary>
             public void AddRefereceIdentifier( int aSelectElementID, MultiPartIdentifier aMultiPartIdentifier ) {
                 if ( ColumnList.Count > aSelectElementID ) {
@@ -137,6 +137,9 @@ namespace WpfParseSql {
                         // matches against FROM aliases or table names. For s.t.c the schema and
                         // table are written directly and TableAlias stays empty, so no table
                         // reference matches that row.
+                        if (aMultiPartIdentifier.Identifiers.Count == 1) {
+                            lColumnInfo.TableColumnName = lItem.Value;
+                        }
                         if (aMultiPartIdentifier.Identifiers.Count == 2) {
                             if (lIndex == 0) lColumnInfo.TableAlias = lItem.Value;
                             if (lIndex == 1) lColumnInfo.TableColumnName = lItem.Value;
@@ -211,6 +214,9 @@ namespace WpfParseSql {
                                || sqlStatement.GetType() == typeof(AlterViewStatement);
             if (lSupported) {
                 DataGridResults.ItemsSource = null;
+                // Each view is matched on its own rows only; the click's list is taken aside here.
+                ColumnInfoList lClickColumnInfoList = aColumnInfoList;
+                aColumnInfoList = new ColumnInfoList();
                 ViewStatementBody lViewStatement = (ViewStatementBody)( sqlStatement) ;
 
                 AddLogText("Columns:");
@@ -266,10 +272,14 @@ namespace WpfParseSql {
                     }
 
                 }
-                // Called after table references so the grid shows filled aliases. The ItemsSource
-                // was cleared above and is reassigned here, so a second view statement in the same
-                // script appends to the same list and rebinds it.
+                // Called after table references so the grid shows filled aliases. The view's rows
+                // are then appended to the click's list, which is rebound, so a second view
+                // statement in the same script adds its rows after those of the first.
                 aColumnInfoList.FillEmptyAlias();
+                foreach (var loItem in aColumnInfoList.ColumnList) {
+                    lClickColumnInfoList.ColumnList.Add(loItem);
+                }
+                aColumnInfoList = lClickColumnInfoList;
                 DataGridResults.ItemsSource = aColumnInfoList.ColumnList;
             } else {
                 AddLogText("Not a view statement!");
@@ -342,7 +352,7 @@ namespace WpfParseSql {
                 PrintTableReferenceRecurse(loJoinRef.FirstTableReference);
                 PrintTableReferenceRecurse(loJoinRef.SecondTableReference);
             }
-            if (aTableReference.GetType() == typeof(JoinTableReference)) {
+            if (aTableReference.GetType() == typeof(UnqualifiedJoin)) {
                 JoinTableReference loJoinRef = (JoinTableReference)aTableReference;
                 PrintTableReferenceRecurse(loJoinRef.FirstTableReference);
                 PrintTableReferenceRecurse(loJoinRef.SecondTableReference);
