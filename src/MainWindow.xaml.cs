@@ -196,7 +196,7 @@ namespace WpfParseSql {
         /// Replaced with a new list on each Parse click, so rows from an earlier parse never mix
         /// into the grid.
         /// </summary>
-        ColumnInfoList aColumnInfoList = new ColumnInfoList();
+        ColumnInfoList _ColumnInfoList = new ColumnInfoList();
 
 
         public MainWindow() {
@@ -215,14 +215,14 @@ namespace WpfParseSql {
             if (lSupported) {
                 DataGridResults.ItemsSource = null;
                 // Each view is matched on its own rows only; the click's list is taken aside here.
-                ColumnInfoList lClickColumnInfoList = aColumnInfoList;
-                aColumnInfoList = new ColumnInfoList();
+                ColumnInfoList lClickColumnInfoList = _ColumnInfoList;
+                _ColumnInfoList = new ColumnInfoList();
                 ViewStatementBody lViewStatement = (ViewStatementBody)( sqlStatement) ;
 
                 AddLogText("Columns:");
                 foreach (var lItem in lViewStatement.Columns ) {
                     AddLogText(string.Format("Column:{0}",lItem.Value));
-                    aColumnInfoList.ColumnList.Add(new ColumnInfo() { Alias = lItem.Value });
+                    _ColumnInfoList.ColumnList.Add(new ColumnInfo() { Alias = lItem.Value });
                 }
                 AddLogText("");
                 AddLogText("QueryExpression SelectElements:");
@@ -247,13 +247,13 @@ namespace WpfParseSql {
                                     AddLogText("Expression");
                                 }
                             }
-                            aColumnInfoList.AddIfNeeded(lTelleerSelectElementID, lIdentifierName);
+                            _ColumnInfoList.AddIfNeeded(lTelleerSelectElementID, lIdentifierName);
                             ScalarExpression lScalarExpression = lSelectElement.Expression;
                             // Must follow AddIfNeeded, because AddRefereceIdentifier ignores a
                             // position that has no row yet.
                             PrintSelectScalarExperssionRecurse(lTelleerSelectElementID,lScalarExpression);
                         } else {
-                            aColumnInfoList.AddIfNeeded(lTelleerSelectElementID,"Error, something else than SelectScalarExpression found");
+                            _ColumnInfoList.AddIfNeeded(lTelleerSelectElementID,"Error, something else than SelectScalarExpression found");
                             AddLogText("We only support SelectScalarExpression.");
                         }
                         lTelleerSelectElementID++;
@@ -275,12 +275,12 @@ namespace WpfParseSql {
                 // Called after table references so the grid shows filled aliases. The view's rows
                 // are then appended to the click's list, which is rebound, so a second view
                 // statement in the same script adds its rows after those of the first.
-                aColumnInfoList.FillEmptyAlias();
-                foreach (var loItem in aColumnInfoList.ColumnList) {
+                _ColumnInfoList.FillEmptyAlias();
+                foreach (var loItem in _ColumnInfoList.ColumnList) {
                     lClickColumnInfoList.ColumnList.Add(loItem);
                 }
-                aColumnInfoList = lClickColumnInfoList;
-                DataGridResults.ItemsSource = aColumnInfoList.ColumnList;
+                _ColumnInfoList = lClickColumnInfoList;
+                DataGridResults.ItemsSource = _ColumnInfoList.ColumnList;
             } else {
                 AddLogText("Not a view statement!");
             }
@@ -299,7 +299,7 @@ namespace WpfParseSql {
                     lstrResult = lstrResult + "." + lItem.Value;
                 }
             }
-            aColumnInfoList.AddRefereceIdentifier(aSelectElementID, aMultiPartIdentifier);
+            _ColumnInfoList.AddRefereceIdentifier(aSelectElementID, aMultiPartIdentifier);
             return lstrResult;
         }
 
@@ -344,7 +344,7 @@ namespace WpfParseSql {
                 if (lAlias != null) {
                     AddLogText(string.Format("Table Reference Alias:{0}", lAlias.Value));
                 }
-                aColumnInfoList.AddTableReference(lSchemaObject,lAlias);
+                _ColumnInfoList.AddTableReference(lSchemaObject,lAlias);
             }
             if (aTableReference.GetType() == typeof(QualifiedJoin)) {
                 QualifiedJoin loJoinRef = (QualifiedJoin)aTableReference;
@@ -378,7 +378,7 @@ namespace WpfParseSql {
             var parser = new TSql120Parser(false);
             IList<ParseError> parseErrors;
             ResultTextBox.Text = "";
-            aColumnInfoList = new ColumnInfoList();
+            _ColumnInfoList = new ColumnInfoList();
             var fragment = parser.Parse(new StringReader(SqlTextBox.Text), out parseErrors);
             foreach (var parseError in parseErrors) {
                 AddLogText(string.Format("Error:{0} at line nr:{1} column:{2} ",parseError.Message,parseError.Line,parseError.Column));
