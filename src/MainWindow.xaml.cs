@@ -128,7 +128,7 @@ namespace WpfParseSql {
             /// are mapped; a one-part column name gives only the column name, and a four-part name
             /// leaves the row's fields empty. An index at or beyond the row count is ignored.
             /// </summary>
-            public void AddRefereceIdentifier( int aSelectElementID, MultiPartIdentifier aMultiPartIdentifier ) {
+            public void AddReferenceIdentifier( int aSelectElementID, MultiPartIdentifier aMultiPartIdentifier ) {
                 if ( ColumnList.Count > aSelectElementID ) {
                     ColumnInfo lColumnInfo = ColumnList[aSelectElementID];
                     int lIndex = 0;
@@ -234,7 +234,7 @@ namespace WpfParseSql {
                     QuerySpecification loQuerySpec = (QuerySpecification)lqueryExpression;
                     // Counts select elements including unsupported ones, keeping each element
                     // aligned with its row index in ColumnList.
-                    int lTelleerSelectElementID = 0;
+                    int lSelectElementID = 0;
                     foreach (var lItem in loQuerySpec.SelectElements) {
                         if (lItem.GetType() == typeof(SelectScalarExpression)) {
                             var lSelectElement = (SelectScalarExpression)lItem;
@@ -247,16 +247,16 @@ namespace WpfParseSql {
                                     AddLogText("Expression");
                                 }
                             }
-                            _ColumnInfoList.AddIfNeeded(lTelleerSelectElementID, lIdentifierName);
+                            _ColumnInfoList.AddIfNeeded(lSelectElementID, lIdentifierName);
                             ScalarExpression lScalarExpression = lSelectElement.Expression;
-                            // Must follow AddIfNeeded, because AddRefereceIdentifier ignores a
+                            // Must follow AddIfNeeded, because AddReferenceIdentifier ignores a
                             // position that has no row yet.
-                            PrintSelectScalarExperssionRecurse(lTelleerSelectElementID,lScalarExpression);
+                            PrintSelectScalarExpressionRecurse(lSelectElementID,lScalarExpression);
                         } else {
-                            _ColumnInfoList.AddIfNeeded(lTelleerSelectElementID,"Error, something else than SelectScalarExpression found");
+                            _ColumnInfoList.AddIfNeeded(lSelectElementID,"Error, something else than SelectScalarExpression found");
                             AddLogText("We only support SelectScalarExpression.");
                         }
-                        lTelleerSelectElementID++;
+                        lSelectElementID++;
                         AddLogText("");
 
                     }
@@ -299,7 +299,7 @@ namespace WpfParseSql {
                     lstrResult = lstrResult + "." + lItem.Value;
                 }
             }
-            _ColumnInfoList.AddRefereceIdentifier(aSelectElementID, aMultiPartIdentifier);
+            _ColumnInfoList.AddReferenceIdentifier(aSelectElementID, aMultiPartIdentifier);
             return lstrResult;
         }
 
@@ -309,7 +309,7 @@ namespace WpfParseSql {
         /// expressions such as CAST, functions or arithmetic are only logged and leave the row's
         /// source fields empty.
         /// </summary>
-        private void PrintSelectScalarExperssionRecurse( int aSelectElementID, ScalarExpression aScalarExpression ) {
+        private void PrintSelectScalarExpressionRecurse( int aSelectElementID, ScalarExpression aScalarExpression ) {
             if (aScalarExpression.GetType() == typeof(ColumnReferenceExpression)) {
                 var lColumnReferenceExpression = (ColumnReferenceExpression)aScalarExpression;
                 AddLogText(string.Format("ColumnType={0}", lColumnReferenceExpression.ColumnType));
@@ -319,7 +319,7 @@ namespace WpfParseSql {
             } else if ( aScalarExpression.GetType() == typeof(ConvertCall)) {
                 ConvertCall lConvertCall = (ConvertCall)aScalarExpression;
                 ScalarExpression lScalarExpression = lConvertCall.Parameter;
-                PrintSelectScalarExperssionRecurse(aSelectElementID, lScalarExpression);
+                PrintSelectScalarExpressionRecurse(aSelectElementID, lScalarExpression);
             }
             else {
                 AddLogText(string.Format("Not supported Expression:{0}",aScalarExpression.GetType()));
